@@ -32,6 +32,7 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
             this.notifyIcon = new System.Windows.Forms.NotifyIcon(this.components);
             this.lblCopyrightInfo = new System.Windows.Forms.Label();
             this.lnkAbout = new System.Windows.Forms.LinkLabel();
+            this.lnkHomePage = new System.Windows.Forms.LinkLabel();
             this.cboEnvironments = new System.Windows.Forms.ComboBox();
             this.groupBox1.SuspendLayout();
             ((System.ComponentModel.ISupportInitialize)(this.picLogo)).BeginInit();
@@ -171,6 +172,17 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
             this.lnkAbout.Text = "Informazioni su...";
             this.lnkAbout.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.lnkAbout_LinkClicked);
             // 
+            // lnkHomePage
+            // 
+            this.lnkHomePage.AutoSize = true;
+            this.lnkHomePage.Location = new System.Drawing.Point(307, 447);
+            this.lnkHomePage.Name = "lnkHomePage";
+            this.lnkHomePage.Size = new System.Drawing.Size(110, 13);
+            this.lnkHomePage.TabIndex = 11;
+            this.lnkHomePage.TabStop = true;
+            this.lnkHomePage.Text = "Sito web del rivenditore";
+            this.lnkHomePage.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.lnkHomePage_LinkClicked);
+            // 
             // cboEnvironments
             // 
             this.cboEnvironments.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
@@ -188,6 +200,7 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
             this.ClientSize = new System.Drawing.Size(694, 462);
             this.Controls.Add(this.cboEnvironments);
             this.Controls.Add(this.lnkAbout);
+            this.Controls.Add(this.lnkHomePage);
             this.Controls.Add(this.lblCopyrightInfo);
             this.Controls.Add(this.btnClose);
             this.Controls.Add(this.groupBox1);
@@ -221,6 +234,7 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
         private System.Windows.Forms.NotifyIcon notifyIcon;
         private System.Windows.Forms.Label lblCopyrightInfo;
         private System.Windows.Forms.LinkLabel lnkAbout;
+        private System.Windows.Forms.LinkLabel lnkHomePage;
         private System.Windows.Forms.ComboBox cboEnvironments;
     }
 }

@@ -8,6 +8,10 @@ namespace PelteMex.LiveUpdate.DataAccess
         None,
         Show,
         Extract,
-        Execute
+        Execute,
+
+        // Nomi usati dal client (UpdaterMain): note di rilascio da mostrare, installer da eseguire
+        SHOW_AFTER_DOWNLOAD = Show,
+        RUN_AFTER_DOWNLOAD = Execute
     }
 }
