@@ -1,8 +1,10 @@
 #!/usr/bin/env bash
-# Compila le quattro parti, gli stand-in e i test, poi esegue i test sotto Mono.
+# Compila le quattro parti, gli stand-in e i test, avvia MariaDB con lo stand-in di SQL Server,
+# poi esegue i test sotto Mono.
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build NextUpdate.slnx -v q -nologo
+stubs/start-db.sh
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 set +e
 (cd tests/bin/Debug/net48 && MONO_IOMAP=all mono "$runner" Tests.dll) | tee /tmp/nextupdate-tests.log
