@@ -331,8 +331,8 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
                     string releaseKey = String.Empty;
                     foreach (FileToDownload fd in installedFiles)
                     {
-                        string fileNormalized = fd.FilePath.ToLower().Replace("/", "\\");
-                        if (fileNormalized.EndsWith(".exe"))
+                        string fileNormalized = fd.FilePath;
+                        if (fileNormalized.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
                         {
                             if (fd.Description == Application.ProductName)
                             {
@@ -361,14 +361,14 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
 
                                     if (exists)
                                     {
-                                        releaseNotes = releaseInfo.DocumentPath.ToLower().Replace("/", "\\"); 
+                                        releaseNotes = releaseInfo.DocumentPath;
                                         if (File.Exists(releaseNotes))
                                         {
-                                            if (releaseNotes.EndsWith(".pdf"))
+                                            if (releaseNotes.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase))
                                             {
                                                 OpenPDF(releaseNotes); 
                                             }
-                                            else if (releaseNotes.EndsWith(".zip"))
+                                            else if (releaseNotes.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
                                             {
                                                 UnzipArchive(releaseNotes, Path.GetDirectoryName(releaseNotes));
                                                 string pdfFile = String.Format("{0}\\{1}.pdf", Path.GetDirectoryName(releaseNotes), Path.GetFileNameWithoutExtension(releaseNotes));
