@@ -75,10 +75,17 @@ namespace PelteMex.Stubs.UpdateServer
             listener.Start();
             Thread t = new Thread(() =>
             {
-                while (listener.IsListening)
+                try
                 {
-                    HttpListenerContext ctx = listener.GetContext();
-                    ThreadPool.QueueUserWorkItem(_ => Handle(ctx));
+                    while (listener.IsListening)
+                    {
+                        HttpListenerContext ctx = listener.GetContext();
+                        ThreadPool.QueueUserWorkItem(_ => Handle(ctx));
+                    }
+                }
+                catch (HttpListenerException)
+                {
+                    // Stop: il listener e' chiuso
                 }
             });
             t.IsBackground = true;
@@ -113,7 +120,7 @@ namespace PelteMex.Stubs.UpdateServer
             {
                 if (page.StartsWith("/files/"))
                 {
-                    SendFile(ctx, Path.Combine(filesPath, Path.GetFileName(page)));
+                    SendFile(ctx, Path.Combine(filesPath, Path.GetFileName(ctx.Request.Url.AbsolutePath)));
                     return;
                 }
                 NameValueCollection form = ctx.Request.HttpMethod == "POST" && !ctx.Request.ContentType.StartsWith("multipart/")

@@ -1,0 +1,57 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using PelteMex.LiveUpdate.DataAccess;
+using PelteMex.Stubs.UpdateServer;
+using Xunit;
+
+namespace PelteMex.Tests
+{
+    public class DownloadTests
+    {
+        private static void Add(List<string> events, string e)
+        {
+            lock (events) events.Add(e);
+        }
+
+        [Fact]
+        public void DownloadsKeepFilesWithTheRightHashAndRefuseTheOthers()
+        {
+            UpdateServer server = new UpdateServer(18181, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"), null);
+            server.Start();
+            string dir = Path.Combine(Path.GetTempPath(), "dl" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
+            try
+            {
+                string pdfHash = VersionData.GenerateFileHash(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "files", "note-sysintw-2023.6.pdf"));
+                DownloadManager dm = new DownloadManager();
+                dm.TempFolder = Path.GetTempPath();
+                List<string> events = new List<string>();
+                ManualResetEvent done = new ManualResetEvent(false);
+                dm.DownloadFileStarted += (s, e) => Add(events, "start " + ((FileToDownload)e.UserState).Description);
+                dm.DownloadProgressChanged += (s, e) => Add(events, "progress");
+                dm.DownloadFileCompleted += (s, e) => Add(events, "end " + ((FileToDownload)e.UserState).Description);
+                dm.AllDownloadsCompleted += (s, e) => done.Set();
+
+                dm.EnqueueForDownload(server.BaseUrl + "files/note-sysintw-2023.6.pdf", pdfHash, "Note", PostDownloadAction.SHOW_AFTER_DOWNLOAD, null, dir);
+                dm.EnqueueForDownload(server.BaseUrl + "files/logo.png", "0000", "Logo", PostDownloadAction.None, null, dir);
+                dm.Start();
+                Assert.True(done.WaitOne(20000));
+
+                Assert.Equal(new[] { "Note" }, new List<FileToDownload>(dm.FilesDownloaded).ConvertAll(f => f.Description));
+                Assert.Equal(new[] { "Logo" }, new List<FileToDownload>(dm.FailedDownloads).ConvertAll(f => f.Description));
+                Assert.True(VersionData.CheckFileHash(dir + "note-sysintw-2023.6.pdf", pdfHash));
+                Assert.False(File.Exists(dir + "logo.png"));
+                List<string> files = events.FindAll(e => e != "progress");
+                files.Sort();
+                Assert.Equal(new[] { "end Logo", "end Note", "start Logo", "start Note" }, files);
+                Assert.Contains("progress", events);
+            }
+            finally
+            {
+                server.Stop();
+                if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            }
+        }
+    }
+}
