@@ -53,5 +53,36 @@ namespace PelteMex.Tests
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
             }
         }
+        [Fact]
+        public void SynchronousSingleDownloadsCheckTheHashToo()
+        {
+            UpdateServer server = new UpdateServer(18182, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"), null);
+            server.Start();
+            string dir = Path.Combine(Path.GetTempPath(), "dls" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
+            try
+            {
+                string logoHash = VersionData.GenerateFileHash(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "files", "logo.png"));
+                DownloadManager dm = new DownloadManager(true);
+                dm.TempFolder = Path.GetTempPath();
+                AutoResetEvent done = new AutoResetEvent(false);
+                dm.AllDownloadsCompleted += (s, e) => done.Set();
+
+                dm.DownloadSingleFile(server.BaseUrl + "files/logo.png", "0000", "Logo", PostDownloadAction.None, null, dir);
+                Assert.True(done.WaitOne(20000));
+                Assert.Equal(1, dm.FailedDownloadsCount);
+                Assert.False(File.Exists(dir + "logo.png"));
+
+                dm.DownloadSingleFile(server.BaseUrl + "files/logo.png", logoHash, "Logo", PostDownloadAction.None, null, dir);
+                Assert.True(done.WaitOne(20000));
+                Assert.Equal(1, dm.FilesDownloadedCount);
+                Assert.Equal(0, dm.FailedDownloadsCount);
+                Assert.True(VersionData.CheckFileHash(dir + "logo.png", logoHash));
+            }
+            finally
+            {
+                server.Stop();
+                if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            }
+        }
     }
 }

@@ -94,5 +94,52 @@ namespace PelteMex.Tests
             Assert.Equal(new[] { "20230310" }, m.GetNewerVersions(new InstalledModule("CONTAB", "Contabilita vers. 2023.2", "", "", "10.02.2023", "", 0)).Select(v => v.ReleaseNumber));
             Assert.Equal(2, m.GetNewerVersions(new InstalledModule("CONTAB", "Sconosciuto", "", 0)).Count);
         }
+        [Fact]
+        public void RenamingsResolveThroughChainsAndWildcards()
+        {
+            UpdatesGateway ugw = Catalog();
+            ModuleAlias alias = new ModuleAlias("CONTABW", "Contabilita Windows", "CONTAB", "Contabilita");
+            ugw.AddAlias(alias);
+            Assert.True(ugw.HasAlias(new ModuleAlias("CONTABW", "Contabilita Windows", "CONTAB", "Contabilita")));
+            ugw.DeleteAlias(alias);
+            Assert.False(ugw.HasAlias(alias));
+
+            ugw.AddVersionAlias(new VersionAlias("A", "Uno", "1", "", "B", "Due", "2", ""));
+            ugw.AddVersionAlias(new VersionAlias("B", "Due", "2", "", "C", "Tre", "3", "0003"));
+            ugw.AddVersionAlias(new VersionAlias("CONTAB", "Contabilita Linux", "*", "*", "CONTAB", "Contabilita", "*", "*"));
+            VersionAlias chained = ugw.GetVersionAlias(new VersionAlias("A", "Uno", "1", ""));
+            Assert.Equal("C|Tre|3|0003", string.Join("|", chained.NewApplication, chained.NewDescription, chained.NewReleaseNumber, chained.NewProgressive));
+            VersionAlias wildcard = ugw.GetVersionAlias(new VersionAlias("CONTAB", "Contabilita Linux vers. 2023.1", "20230110", "0001"));
+            Assert.Equal("CONTAB|Contabilita vers. 2023.1|20230110|0001", string.Join("|", wildcard.NewApplication, wildcard.NewDescription, wildcard.NewReleaseNumber, wildcard.NewProgressive));
+            Assert.Null(ugw.GetVersionAlias(new VersionAlias("X", "Y", "1", "")));
+        }
+
+        [Fact]
+        public void LinuxModuleListsAreNormalizedConvertedAndAnswered()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "lnx" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(dir + "contab.ins", "PRODOTTO=\"CONTAB\";\nRELCUR=\"20230110\";\n");
+            File.WriteAllText(dir + "install.log", "APPL=SYSINTW|REL=LNX5|ERR=0|DATA=Tue Oct 03 10:15:30 CEST 2023\n");
+            UpdatesGateway ugw = Catalog();
+            ugw.AddVersionAlias(new VersionAlias("SYSINTW", "", "LNX5", "", "SYSINTW", "Interfaccia applicativi vers. 2023.5", "20230500", "0001"));
+
+            InstalledModulesGateway imgw = new InstalledModulesGateway();
+            imgw.ParseApplicationIns(dir + "contab.ins");
+            imgw.ParseInstalledModules(dir + "install.log", true);
+            imgw.ExportInstalledModules(dir + "linux.lst");
+            ugw.NormalizeVersions(dir + "linux.lst", dir + "normalized.lst");
+            ugw.ConvertToWindowsFormat(dir + "normalized.lst", dir + "windows.lst");
+            Assert.Equal(new[] { "SYSINTW|Interfaccia applicativi vers. 2023.5|20230500|0001||", "CONTAB|Contabilita vers. 2023.1|20230110|0001|10.01.2023|" },
+                File.ReadAllLines(dir + "windows.lst"));
+
+            imgw.ImportInstalledModules(dir + "windows.lst", true);
+            ugw.GetAvailableUpdates(imgw.GetInstalledModules(), dir + "updates.xml", "01234567890", DateTime.MinValue);
+            System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
+            doc.Load(dir + "updates.xml");
+            Assert.Equal(new[] { "20230200", "20230310", "20230600" },
+                doc.SelectNodes("//version/@release").Cast<System.Xml.XmlNode>().Select(n => n.Value).OrderBy(r => r));
+            Directory.Delete(dir, true);
+        }
     }
 }
