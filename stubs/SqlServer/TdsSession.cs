@@ -1,7 +1,6 @@
 // Parte dello stand-in di SQL Server (vedi Program.cs): una connessione TDS, legata a una connessione MariaDB.
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.IO;
 using System.Net.Sockets;
 using System.Text;
@@ -205,7 +204,6 @@ namespace PelteMex.Stubs.SqlServer
             {
                 // Procedura per nome: parametri per posizione, quelli di uscita in variabili di sessione
                 StringBuilder call = new StringBuilder();
-                List<string> outputs = new List<string>();
                 for (int i = 0; i < parameters.Count; i++)
                 {
                     parameters[i].Variable = (parameters[i].Output ? "@__out" : "@__in") + i;
@@ -261,12 +259,8 @@ namespace PelteMex.Stubs.SqlServer
                             w.Write((byte)0x79);
                             w.Write(0);
                             for (int i = 0; i < outValues.Length; i++) ReturnValue(w, outputs[i], outValues[i]);
-                            Done(w, 0xFE, (ushort)(affected >= 0 ? 0x10 : 0), Math.Max(affected, 0));
                         }
-                        else
-                        {
-                            Done(w, 0xFD, (ushort)(affected >= 0 ? 0x10 : 0), Math.Max(affected, 0));
-                        }
+                        Done(w, (byte)(isRpc ? 0xFE : 0xFD), (ushort)(affected >= 0 ? 0x10 : 0), Math.Max(affected, 0));
                     });
                 }
             }
