@@ -24,6 +24,7 @@ namespace PelteMex.Tests
             try
             {
                 string pdfHash = VersionData.GenerateFileHash(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "files", "note-sysintw-2023.6.pdf"));
+                string logoHash = VersionData.GenerateFileHash(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "files", "logo.png"));
                 DownloadManager dm = new DownloadManager();
                 dm.TempFolder = Path.GetTempPath();
                 List<string> events = new List<string>();
@@ -35,16 +36,21 @@ namespace PelteMex.Tests
 
                 dm.EnqueueForDownload(server.BaseUrl + "files/note-sysintw-2023.6.pdf", pdfHash, "Note", PostDownloadAction.SHOW_AFTER_DOWNLOAD, null, dir);
                 dm.EnqueueForDownload(server.BaseUrl + "files/logo.png", "0000", "Logo", PostDownloadAction.None, null, dir);
+                // cartella che non si puo' creare (sotto un file) e cartella in cui non si scrive, nemmeno da root: download falliti
+                Directory.CreateDirectory(dir);
+                File.WriteAllText(dir + "file", "");
+                dm.EnqueueForDownload(server.BaseUrl + "files/logo.png", logoHash, "Senza cartella", PostDownloadAction.None, null, dir + "file/");
+                dm.EnqueueForDownload(server.BaseUrl + "files/logo.png", logoHash, "Copia", PostDownloadAction.None, null, "/proc/");
                 dm.Start();
                 Assert.True(done.WaitOne(20000));
 
                 Assert.Equal(new[] { "Note" }, new List<FileToDownload>(dm.FilesDownloaded).ConvertAll(f => f.Description));
-                Assert.Equal(new[] { "Logo" }, new List<FileToDownload>(dm.FailedDownloads).ConvertAll(f => f.Description));
+                Assert.Equal(new[] { "Logo", "Senza cartella", "Copia" }, new List<FileToDownload>(dm.FailedDownloads).ConvertAll(f => f.Description));
                 Assert.True(VersionData.CheckFileHash(dir + "note-sysintw-2023.6.pdf", pdfHash));
                 Assert.False(File.Exists(dir + "logo.png"));
                 List<string> files = events.FindAll(e => e != "progress");
                 files.Sort();
-                Assert.Equal(new[] { "end Logo", "end Note", "start Logo", "start Note" }, files);
+                Assert.Equal(new[] { "end Copia", "end Logo", "end Note", "end Senza cartella", "start Copia", "start Logo", "start Note" }, files);
                 Assert.Contains("progress", events);
             }
             finally
@@ -71,6 +77,11 @@ namespace PelteMex.Tests
                 Assert.True(done.WaitOne(20000));
                 Assert.Equal(1, dm.FailedDownloadsCount);
                 Assert.False(File.Exists(dir + "logo.png"));
+
+                File.WriteAllText(dir + "file", "");
+                dm.DownloadSingleFile(server.BaseUrl + "files/logo.png", logoHash, "Logo", PostDownloadAction.None, null, dir + "file/");
+                Assert.True(done.WaitOne(20000));
+                Assert.Equal(1, dm.FailedDownloadsCount);
 
                 dm.DownloadSingleFile(server.BaseUrl + "files/logo.png", logoHash, "Logo", PostDownloadAction.None, null, dir);
                 Assert.True(done.WaitOne(20000));

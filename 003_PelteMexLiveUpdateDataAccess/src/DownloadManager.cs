@@ -180,12 +180,12 @@ namespace PelteMex.LiveUpdate.DataAccess
         {
             try
             {
+                downloadCompleted.WaitOne();
                 if (!Directory.Exists(file.DownloadPath))
                 {
                     Directory.CreateDirectory(file.DownloadPath);
                 }
                 actualDownload = true;
-                downloadCompleted.WaitOne();
 
                 file.TempFilePath = TempFolder + Path.GetRandomFileName();
                 logger.InfoFormat("Download file {0} in {1}",
@@ -214,7 +214,7 @@ namespace PelteMex.LiveUpdate.DataAccess
             catch (Exception e)
             {
                 logger.Error(e);
-                throw e;
+                OnDownloadFileCompleted(this, new AsyncCompletedEventArgs(e, false, file));
             }
 
         }
@@ -246,16 +246,17 @@ namespace PelteMex.LiveUpdate.DataAccess
                         if (!IsFileInUse(file.FilePath))
                         {
                             File.Copy(file.TempFilePath, file.FilePath, true);
+                            logger.InfoFormat("Download completato di {0} in {1} ({2})",
+                                file.TempFilePath,
+                                file.FilePath,
+                                file.FileHash);
+                            filesDownloaded.Add(file);
                         }
                         else
                         {
                             logger.WarnFormat("Impossibile copiare il file {0}. File di destinazione {1} in uso", file.TempFilePath, file.FilePath);
+                            failedDownloads.Add(file);
                         }
-                        logger.InfoFormat("Download completato di {0} in {1} ({2})",
-                            file.TempFilePath,
-                            file.FilePath,
-                            file.FileHash);
-                        filesDownloaded.Add(file);
                     }
                     else
                     {
@@ -294,6 +295,10 @@ namespace PelteMex.LiveUpdate.DataAccess
             {
                 logger.Error(e);
                 exception = e;
+                if (!filesDownloaded.Contains(file))
+                {
+                    failedDownloads.Add(file);
+                }
             }
             finally
             {
@@ -331,7 +336,7 @@ namespace PelteMex.LiveUpdate.DataAccess
             catch (Exception e)
             {
                 logger.Error(e);
-                throw e;
+                downloadsInProgress = false;
             }
         }
 
@@ -372,16 +377,17 @@ namespace PelteMex.LiveUpdate.DataAccess
                         if (!IsFileInUse(file.FilePath))
                         {
                             File.Copy(file.TempFilePath, file.FilePath, true);
+                            logger.InfoFormat("Download completato di {0} in {1} ({2})",
+                                file.TempFilePath,
+                                file.FilePath,
+                                file.FileHash);
+                            filesDownloaded.Add(file);
                         }
                         else
                         {
                             logger.WarnFormat("Impossibile copiare il file {0}. File di destinazione {1} in uso", file.TempFilePath, file.FilePath);
+                            failedDownloads.Add(file);
                         }
-                        logger.InfoFormat("Download completato di {0} in {1} ({2})",
-                            file.TempFilePath,
-                            file.FilePath,
-                            file.FileHash);
-                        filesDownloaded.Add(file);
                     }
                     else
                     {
@@ -409,7 +415,11 @@ namespace PelteMex.LiveUpdate.DataAccess
             catch (Exception ex)
             {
                 logger.Error(ex);
-                throw ex;
+                FileToDownload file = (FileToDownload)e.UserState;
+                if (!filesDownloaded.Contains(file) && !failedDownloads.Contains(file))
+                {
+                    failedDownloads.Add(file);
+                }
             }
             finally
             {
@@ -457,6 +467,7 @@ namespace PelteMex.LiveUpdate.DataAccess
                 p.StartInfo.Arguments = string.Format("-q -N -O \"{0}\" {1}", outputFile, Uri.EscapeUriString(url));
                 p.Start();
                 p.WaitForExit();
+                p.Close();
             }
             catch (System.ComponentModel.Win32Exception e)
             {
