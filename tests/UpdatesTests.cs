@@ -123,6 +123,12 @@ namespace PelteMex.Tests
             File.WriteAllText(dir + "install.log", "APPL=SYSINTW|REL=LNX5|ERR=0|DATA=Tue Oct 03 10:15:30 CEST 2023\n");
             UpdatesGateway ugw = Catalog();
             ugw.AddVersionAlias(new VersionAlias("SYSINTW", "", "LNX5", "", "SYSINTW", "Interfaccia applicativi vers. 2023.5", "20230500", "0001"));
+            // secondo modulo di CONTAB senza il rilascio installato: la sua riga tiene i valori della riga letta
+            Module rm = new Module("Ritenute", 2) { Parent = ugw.GetApplication("CONTAB") };
+            VersionData rv = Version("Ritenute vers. 2023.1", "0003", "20230120", "2023-01-20");
+            rv.Parent = rm;
+            rm.AddVersion(rv);
+            ugw.GetApplication("CONTAB").AddModule(rm);
 
             InstalledModulesGateway imgw = new InstalledModulesGateway();
             imgw.ParseApplicationIns(dir + "contab.ins");
@@ -130,14 +136,15 @@ namespace PelteMex.Tests
             imgw.ExportInstalledModules(dir + "linux.lst");
             ugw.NormalizeVersions(dir + "linux.lst", dir + "normalized.lst");
             ugw.ConvertToWindowsFormat(dir + "normalized.lst", dir + "windows.lst");
-            Assert.Equal(new[] { "SYSINTW|Interfaccia applicativi vers. 2023.5|20230500|0001||", "CONTAB|Contabilita vers. 2023.1|20230110|0001|10.01.2023|" },
+            Assert.Equal(new[] { "SYSINTW|Interfaccia applicativi vers. 2023.5|20230500|0001||", "CONTAB|Contabilita vers. 2023.1|20230110|0001|10.01.2023|",
+                "CONTAB|Ritenute|00000000|||" },
                 File.ReadAllLines(dir + "windows.lst"));
 
             imgw.ImportInstalledModules(dir + "windows.lst", true);
             ugw.GetAvailableUpdates(imgw.GetInstalledModules(), dir + "updates.xml", "01234567890", DateTime.MinValue);
             System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
             doc.Load(dir + "updates.xml");
-            Assert.Equal(new[] { "20230200", "20230310", "20230600" },
+            Assert.Equal(new[] { "20230120", "20230200", "20230310", "20230600" },
                 doc.SelectNodes("//version/@release").Cast<System.Xml.XmlNode>().Select(n => n.Value).OrderBy(r => r));
             Directory.Delete(dir, true);
         }

@@ -635,25 +635,28 @@ ORDER BY NomeApplicazione, NomeModulo";
                                         // the module name as description, and the input
                                         // progressive, date and file name.
                                         string newVersion = "00000000";
+                                        string newProgressive = progressive;
+                                        string newPubDate = pubDate;
+                                        string newFileName = fileName;
                                         foreach (var item in versions)
                                         {
                                             if (item.ReleaseNumber == version)
                                             {
                                                 newDescription = item.Description;
                                                 newVersion = item.ReleaseNumber;
-                                                progressive = item.ProgressiveNumber;
-                                                if (string.IsNullOrEmpty(pubDate))
+                                                newProgressive = item.ProgressiveNumber;
+                                                if (string.IsNullOrEmpty(newPubDate))
                                                 {
-                                                    pubDate = item.Date.ToString("dd.MM.yyyy");
+                                                    newPubDate = item.Date.ToString("dd.MM.yyyy");
                                                 }
                                                 // A file name given in the source row takes
                                                 // priority; the catalog name is used only when the
                                                 // row had none.
-                                                if (!string.IsNullOrEmpty(fileName))
+                                                if (!string.IsNullOrEmpty(newFileName))
                                                 {
                                                     break;
                                                 }
-                                                fileName = item.Name;
+                                                newFileName = item.Name;
                                                 break;
                                             }
                                         }
@@ -672,7 +675,7 @@ ORDER BY NomeApplicazione, NomeModulo";
                                         // module.
                                         if (!moduleHasBeenWritten || isMonoModuleApp)
                                         {
-                                            string newLine = string.Format("{0}|{1}|{2}|{3}|{4}|{5}", appName, newDescription, newVersion, progressive, pubDate, fileName);
+                                            string newLine = string.Format("{0}|{1}|{2}|{3}|{4}|{5}", appName, newDescription, newVersion, newProgressive, newPubDate, newFileName);
                                             sw.WriteLine(newLine);
                                         }
 
