@@ -42,7 +42,7 @@ namespace PelteMex.Tests
         {
             News n = new News { Title = title, Description = "Testo di <b>" + title + "</b>", Date = date, Publish = publish,
                 StartDate = DateTime.Now.AddDays(startDays), EndDate = DateTime.Now.AddDays(endDays) };
-            gw.AddNews(n);
+            Assert.Equal(n.Id, gw.AddNews(n));
             return n;
         }
 
@@ -61,6 +61,8 @@ namespace PelteMex.Tests
             Assert.Equal(new DateTime(2026, 1, 10, 8, 30, 0), read.Date);
             Assert.True(read.Publish);
             Assert.Null(new NewsGateway("x", "altro").GetNewsById(older.Id));
+            // una news non salvata non restituisce il suo codice
+            Assert.Null(gw.AddNews(new News { Id = "non-un-guid", Title = "Errata", Date = DateTime.Now, StartDate = DateTime.Now, EndDate = DateTime.Now }));
 
             DataTable table = gw.GetDataSource("rivenditore").Tables[0];
             Assert.Equal(new[] { "Nuova", "Vecchia" }, table.Rows.Cast<DataRow>().Select(r => (string)r["Title"]));

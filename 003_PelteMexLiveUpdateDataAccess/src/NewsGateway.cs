@@ -48,10 +48,9 @@ namespace PelteMex.LiveUpdate.DataAccess
 		/// Inserisce una news nella tabella
 		/// </summary>
 		/// <param name="news">la news da inserire</param>
-		/// <returns>il codice della news</returns>
+		/// <returns>il codice della news, null se l'inserimento non riesce</returns>
 		public string AddNews (News news)
 		{
-			// The id is returned even when the insert fails. Errors are only logged.
 			string id = news.Id;
 			
 			try {
@@ -63,7 +62,7 @@ namespace PelteMex.LiveUpdate.DataAccess
 					using (SqlCommand cmd = new SqlCommand ("sp_CreareNews", conn)) {
 						cmd.CommandType = CommandType.StoredProcedure;
 						// The news id must parse as a GUID. A FormatException is caught and logged
-						// like any database error.
+						// like any database error, and no id is returned.
 						cmd.Parameters.Add ("@IdNews", SqlDbType.UniqueIdentifier).Value = new Guid(news.Id);
 						cmd.Parameters.Add ("@Title", SqlDbType.NVarChar).Value = news.Title;
 						cmd.Parameters.Add ("@Description", SqlDbType.NText).Value = news.Description;
@@ -78,6 +77,7 @@ namespace PelteMex.LiveUpdate.DataAccess
 			}
 			catch (Exception ex) {
 				logger.Error(ex);
+				id = null;
 			}
 			
 			return id;
