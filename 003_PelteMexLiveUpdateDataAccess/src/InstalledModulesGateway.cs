@@ -353,13 +353,13 @@ namespace PelteMex.LiveUpdate.DataAccess
 
             try
             {
-                RegistryKey software = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software");
+                using (RegistryKey software = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software"))
                 if (software != null)
                 {
-                    RegistryKey solraDex = software.OpenSubKey("SolraDex");
+                    using (RegistryKey solraDex = software.OpenSubKey("SolraDex"))
                     if (solraDex != null)
                     {
-                        RegistryKey teamPortal = solraDex.OpenSubKey("TeamPortal");
+                        using (RegistryKey teamPortal = solraDex.OpenSubKey("TeamPortal"))
                         if (teamPortal != null)
                         {
                             // The cast expects a string value. A registry value of another type

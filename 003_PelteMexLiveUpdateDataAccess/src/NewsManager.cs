@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Xml;
 using System.IO;
 using log4net;
@@ -53,12 +54,12 @@ namespace PelteMex.LiveUpdate.DataAccess
                 {
                     string newsId;
 
-                    foreach (XmlNode newsNode in newsNodeList)
+                    foreach (XmlNode newsNode in newsNodeList.Cast<XmlNode>().ToList())
                     {
                         newsId = newsNode.Attributes["id"].Value;                        
                         if (NewsManager.IsRead(newsId))
                         {
-                            this.xmlNews.DocumentElement.RemoveChild(newsNode);
+                            newsNode.ParentNode.RemoveChild(newsNode);
                         }
                         else
                         {

@@ -102,7 +102,7 @@ namespace PelteMex.LiveUpdate.DataAccess
                 string uniqueId = string.Empty;
                 try
                 {
-                    uniqueId = string.Format("{0}|{1}|{2}|{3}|{4}|{5:yyyyMMdd}", this.Parent.Parent.KeyName, this.Name, this.Description, this.ReleaseNumber, this.ProgressiveNumber, this.Date);
+                    uniqueId = string.Format("{0}|{1}|{2}|{3}|{4}|{5:yyyyMMdd}", this.Parent?.Parent?.KeyName, this.Name, this.Description, this.ReleaseNumber, this.ProgressiveNumber, this.Date);
                 }
                 catch (Exception) { }
 
@@ -314,7 +314,7 @@ namespace PelteMex.LiveUpdate.DataAccess
         public override string ToString()
         {
             StringBuilder sb = new StringBuilder();
-            sb.AppendFormat("Update order: {0}.{1}\n", this.Parent.Parent.UpdateOrder, this.Parent.UpdateOrder);
+            sb.AppendFormat("Update order: {0}.{1}\n", this.Parent?.Parent?.UpdateOrder, this.Parent?.UpdateOrder);
             sb.AppendFormat("Name: {0}\n", this.Name);
             sb.AppendFormat("Description: {0}\n", this.Description);
             sb.AppendFormat("ReleaseNumber: {0}\n", this.ReleaseNumber);
