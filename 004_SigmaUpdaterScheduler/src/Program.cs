@@ -12,13 +12,14 @@ namespace SigmaUpdaterScheduler
             short minutes = 30;
             if (args.Length > 1)
             {
-                // Expects "H:MM" or "HH:MM"; a value without a colon leaves one element, so
-                // reading time[1] below throws IndexOutOfRangeException.
+                // Expects "H:MM" or "HH:MM". A part that is missing or not a number keeps its
+                // default, so "6" schedules 06:30 and "ab:15" schedules 17:15.
                 string[] time = args[1].Split(new[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
-                // A failed parse sets the value to 0, not back to the default, so "ab:15"
-                // schedules 00:15.
-                Int16.TryParse(time[0], out hour);
-                Int16.TryParse(time[1], out minutes);
+                short value;
+                if (time.Length > 0 && Int16.TryParse(time[0], out value))
+                    hour = value;
+                if (time.Length > 1 && Int16.TryParse(time[1], out value))
+                    minutes = value;
             }
 
             // args[0] is the install folder and is required; with no arguments this throws.
