@@ -561,7 +561,7 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
                             HandleNoUpdatesAvailable();
                         }
                     }
-                    else if (chkResult == CheckResponse.CHECK_FAILED)
+                    else if (chkResult == CheckResponse.CHECK_FAILED || chkResult == CheckResponse.FAIL_GET_UPDATES)
                     {
                         if (silentMode)
                         {
