@@ -7,7 +7,8 @@ dotnet build NextUpdate.slnx -v q -nologo
 stubs/start-db.sh
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 set +e
-(cd tests/bin/Debug/net48 && MONO_IOMAP=all mono "$runner" Tests.dll) | tee /tmp/nextupdate-tests.log
+display=(); [ -n "${DISPLAY:-}" ] || display=(xvfb-run -a)   # il test dell'avvio apre NextUpdate
+(cd tests/bin/Debug/net48 && MONO_IOMAP=all "${display[@]}" mono "$runner" Tests.dll) | tee /tmp/nextupdate-tests.log
 rc=${PIPESTATUS[0]}
 set -e
 summary=$(grep -E 'Total: [0-9]+' /tmp/nextupdate-tests.log | tail -1)

@@ -82,11 +82,11 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
                         silent = true;
                     if (arg == "/notify")
                         winUpdate = true;
-                    // Switches are lowercased before this check, so the address after "/u:" is
-                    // lowercased as well before it is encrypted.
+                    // Switches are lowercased before this check; the value after "/u:" is taken
+                    // from the argument as typed before it is encrypted.
                     if (arg.StartsWith("/u:"))
                     {
-                        value = arg.Substring(3);
+                        value = args[i].Substring(3);
                         // When the switch appears more than once, the last one wins; without it
                         // the address stays null.
                         encryptedUpdateUri = CryptoUtility.EncryptString(value);
