@@ -7,6 +7,7 @@ using Xunit;
 
 namespace PelteMex.Tests
 {
+    [Collection("database")]
     public class StartTests
     {
         [Fact]
