@@ -43,6 +43,8 @@ namespace PelteMex.Tests
                 dm.EnqueueForDownload(server.BaseUrl + "files/logo.png", logoHash, "Copia", PostDownloadAction.None, null, "/proc/");
                 dm.Start();
                 Assert.True(done.WaitOne(20000));
+                // l'evento di fine dell'ultimo file puo' arrivare subito dopo quello di fine di tutti
+                SpinWait.SpinUntil(() => { lock (events) return events.FindAll(e => e.StartsWith("end ")).Count == 4; }, 5000);
 
                 Assert.Equal(new[] { "Note" }, new List<FileToDownload>(dm.FilesDownloaded).ConvertAll(f => f.Description));
                 Assert.Equal(new[] { "Logo", "Senza cartella", "Copia" }, new List<FileToDownload>(dm.FailedDownloads).ConvertAll(f => f.Description));
