@@ -295,7 +295,7 @@ namespace PelteMex.LiveUpdate.DataAccess
             {
                 logger.Error(e);
                 exception = e;
-                if (!filesDownloaded.Contains(file))
+                if (!filesDownloaded.Contains(file) && !failedDownloads.Contains(file))
                 {
                     failedDownloads.Add(file);
                 }
