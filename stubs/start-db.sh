@@ -11,7 +11,7 @@ fi
 mariadb -e "CREATE DATABASE IF NOT EXISTS liveupdate CHARACTER SET utf8mb4;
   CREATE USER IF NOT EXISTS 'liveupdate'@'localhost' IDENTIFIED BY 'liveupdate';
   GRANT ALL ON liveupdate.* TO 'liveupdate'@'localhost';"
-mariadb liveupdate < 003_PelteMexLiveUpdateDataAccess/sql/schema.sql
+mariadb liveupdate < PelteMex.LiveUpdate.DataAccess/sql/schema.sql
 if ! (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null; then
     nohup mono stubs/SqlServer/bin/Debug/net48/SqlServerStandIn.exe "$port" \
         "Server=localhost;Port=3306;User ID=liveupdate;Password=liveupdate;Database=liveupdate;AllowUserVariables=true" \

@@ -9,7 +9,7 @@ here=$(cd "$(dirname "$0")/.." && pwd)
 cd "$here"
 port=${UPDATE_PORT:-18080}
 server="http://127.0.0.1:$port"
-client=001_PelteMexLiveUpdateLiveUpdateClie/bin/Debug/net48
+client=PelteMex.LiveUpdate.LiveUpdateClient/bin/Debug/net48
 [ -f "$client/NextUpdate.exe" ] || dotnet build NextUpdate.slnx -v q -nologo
 
 stubs/start-db.sh

@@ -18,7 +18,7 @@ namespace PelteMex.Tests
             string home = Path.Combine(Path.GetTempPath(), "start" + Guid.NewGuid().ToString("N"));
             string app = Path.Combine(home, "app");
             string data = Path.Combine(home, "data");
-            string client = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "001_PelteMexLiveUpdateLiveUpdateClie", "bin", "Debug", "net48");
+            string client = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "PelteMex.LiveUpdate.LiveUpdateClient", "bin", "Debug", "net48");
             Directory.CreateDirectory(app);
             Directory.CreateDirectory(Path.Combine(data, "files"));
             foreach (string file in Directory.GetFiles(client)) File.Copy(file, Path.Combine(app, Path.GetFileName(file)));
