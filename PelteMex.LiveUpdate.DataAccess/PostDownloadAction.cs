@@ -8,10 +8,6 @@ namespace PelteMex.LiveUpdate.DataAccess
         None,
         Show,
         Extract,
-        Execute,
-
-        // Nomi usati dal client (UpdaterMain): note di rilascio da mostrare, installer da eseguire
-        SHOW_AFTER_DOWNLOAD = Show,
-        RUN_AFTER_DOWNLOAD = Execute
+        Execute
     }
 }

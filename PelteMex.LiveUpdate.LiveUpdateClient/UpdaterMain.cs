@@ -512,22 +512,22 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
             rtxtLog.Text += "\r\nInizializzazione in corso...\r\n";
             rtxtLog.Refresh();
 
-            CheckResponse chkResult = CheckResponse.CHECK_FAILED;
+            CheckResponse chkResult = CheckResponse.CommunicationError;
             chkResult = CheckForUpdates();
-            if (chkResult == CheckResponse.EXIST_NO_UPDATE)
+            if (chkResult == CheckResponse.LatestVersion)
             {
                 chkResult = CheckCredentials();
-                if (chkResult == CheckResponse.LOGIN_SUCCESSFUL)
+                if (chkResult == CheckResponse.UserAllowed)
                 {
                     chkResult = CheckLatestNews(out latestNews);
-                    if (chkResult == CheckResponse.SUCCESS_GET_UPDATES && latestNews != null)
+                    if (chkResult == CheckResponse.ValidData && latestNews != null)
                     {
                         latestNewsCount = latestNews.UnreadNewsCount;
                     }
 
                     string modules = string.Empty;
                     chkResult = CheckInstalledModules(out modules);
-                    if (chkResult == CheckResponse.SUCCESS_GET_UPDATES)
+                    if (chkResult == CheckResponse.ValidData)
                     {
                         ugw.LoadXml(modules);
                         availableUpdates = ugw.GetAvailableUpdates();
@@ -561,7 +561,7 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
                             HandleNoUpdatesAvailable();
                         }
                     }
-                    else if (chkResult == CheckResponse.CHECK_FAILED || chkResult == CheckResponse.FAIL_GET_UPDATES)
+                    else if (chkResult == CheckResponse.CommunicationError || chkResult == CheckResponse.InvalidData)
                     {
                         if (silentMode)
                         {
@@ -580,7 +580,7 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
                         HandleNoUpdatesAvailable();
                     }
                 }
-                else if (chkResult == CheckResponse.LOGIN_REJECTED)
+                else if (chkResult == CheckResponse.UserRejected)
                 {
                     if (!silentMode)
                     {
@@ -588,7 +588,7 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
                     }
                     Close();
                 }
-                else if (chkResult == CheckResponse.CHECK_FAILED)
+                else if (chkResult == CheckResponse.CommunicationError)
                 {
                     if (silentMode)
                     {
@@ -603,7 +603,7 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
                     }
                 }
             }
-            else if (chkResult == CheckResponse.EXIST_NEWER_VERSION)
+            else if (chkResult == CheckResponse.NewerVersionAvailable)
             {
                 newVersionAvailable = true;
                 if (silentMode)
@@ -625,7 +625,7 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
                 }
 
             }
-            else if (chkResult == CheckResponse.CHECK_FAILED)
+            else if (chkResult == CheckResponse.CommunicationError)
             {
                 if (silentMode)
                 {
@@ -720,13 +720,13 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
                             {
                                 string path = GeneratePath(documentsDownloadPath, selectedUpdate);
                                 selectedUpdate.DocumentPath = path + Path.GetFileName(selectedUpdate.DocumentUrl);
-                                dm.EnqueueForDownload(selectedUpdate.DocumentUrl, selectedUpdate.DocumentHash, "Note - " + selectedUpdate.Description, PostDownloadAction.SHOW_AFTER_DOWNLOAD, selectedUpdate, path);
+                                dm.EnqueueForDownload(selectedUpdate.DocumentUrl, selectedUpdate.DocumentHash, "Note - " + selectedUpdate.Description, PostDownloadAction.Show, selectedUpdate, path);
                             }
                             if (selectedUpdate.UpdateUrl.Length > 0)
                             {
                                 string path = GeneratePath(downloadPath, selectedUpdate);
                                 selectedUpdate.UpdatePath = path + Path.GetFileName(selectedUpdate.UpdateUrl);
-                                dm.EnqueueForDownload(selectedUpdate.UpdateUrl, selectedUpdate.UpdateHash, selectedUpdate.Description, PostDownloadAction.RUN_AFTER_DOWNLOAD, selectedUpdate, path);
+                                dm.EnqueueForDownload(selectedUpdate.UpdateUrl, selectedUpdate.UpdateHash, selectedUpdate.Description, PostDownloadAction.Execute, selectedUpdate, path);
                             }
                         }
                         dm.Start();
@@ -814,7 +814,7 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
             string newVersionUrl = string.Empty;
             string newVersionHash = string.Empty;
 
-            CheckResponse checkResult = CheckResponse.CHECK_FAILED;
+            CheckResponse checkResult = CheckResponse.CommunicationError;
             try
             {
                 logger.InfoFormat("Verifica disponibilità aggiornamenti per {0} {1}", Application.ProductName, silentMode);
@@ -822,21 +822,21 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
                 rtxtLog.Text += String.Format("\r\nVerifica disponibilità aggiornamenti per {0} in corso... ", Application.ProductName);
 
                 checkResult = CheckLatestVersion(out newVersionUrl, out newVersionHash);
-                if (checkResult == CheckResponse.EXIST_NO_UPDATE)
+                if (checkResult == CheckResponse.LatestVersion)
                 {
                     logger.InfoFormat("Non sono disponibili aggiornamenti per {0}", Application.ProductName);
                     lblStatus.Text = String.Format("Non sono disponibili aggiornamenti per {0}", Application.ProductName);
                     rtxtLog.Text += "completata\r\n";
                 }
-                else if (checkResult == CheckResponse.EXIST_NEWER_VERSION)
+                else if (checkResult == CheckResponse.NewerVersionAvailable)
                 {
                     logger.InfoFormat("E' disponibile un aggiornamento per {0}", Application.ProductName);
-                    dm.EnqueueForDownload(newVersionUrl, newVersionHash, Application.ProductName, PostDownloadAction.RUN_AFTER_DOWNLOAD, null, downloadPath);
+                    dm.EnqueueForDownload(newVersionUrl, newVersionHash, Application.ProductName, PostDownloadAction.Execute, null, downloadPath);
                 }
             }
             catch (Exception ex)
             {
-                checkResult = CheckResponse.CHECK_FAILED;
+                checkResult = CheckResponse.CommunicationError;
                 logger.Error(ex);
             }
             return checkResult;
@@ -844,7 +844,7 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
 
         private CheckResponse CheckCredentials()
         {
-            CheckResponse checkResult = CheckResponse.CHECK_FAILED;
+            CheckResponse checkResult = CheckResponse.CommunicationError;
             string loginName = string.Empty;
             try
             {
@@ -860,17 +860,17 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
                     string success = Encoding.ASCII.GetString(response);
                     if (success.StartsWith("ALLOWED"))
                     {
-                        checkResult = CheckResponse.LOGIN_SUCCESSFUL;
+                        checkResult = CheckResponse.UserAllowed;
                     }
                     else if (success.StartsWith("REJECTED"))
                     {
-                        checkResult = CheckResponse.LOGIN_REJECTED;
+                        checkResult = CheckResponse.UserRejected;
                     }
                 }
             }
             catch (Exception ex)
             {
-                checkResult = CheckResponse.CHECK_FAILED;
+                checkResult = CheckResponse.CommunicationError;
                 logger.Error(ex);
             }
 
@@ -884,7 +884,7 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
 
         private CheckResponse CheckInstalledModules(out string response)
         {
-            CheckResponse checkResult = CheckResponse.CHECK_FAILED;
+            CheckResponse checkResult = CheckResponse.CommunicationError;
             response = string.Empty;
 
             string exportFilePath = tempPath + INSTALLEDMODULES_FILENAME;
@@ -906,11 +906,11 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
 
                 if (response.StartsWith("ERROR"))
                 {
-                    checkResult = CheckResponse.FAIL_GET_UPDATES;
+                    checkResult = CheckResponse.InvalidData;
                 }
                 else
                 {
-                    checkResult = CheckResponse.SUCCESS_GET_UPDATES;
+                    checkResult = CheckResponse.ValidData;
                 }
                 logger.InfoFormat("Ricevuto elenco aggiornamenti dal server {0}", checkResult);
 
@@ -918,7 +918,7 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
             }
             catch (Exception ex)
             {
-                checkResult = CheckResponse.CHECK_FAILED;
+                checkResult = CheckResponse.CommunicationError;
                 response = string.Empty;
                 logger.Error(ex);
             }
@@ -928,7 +928,7 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
 
         private CheckResponse CheckLatestVersion(out string newVersionUrl, out string newVersionHash)
         {
-            CheckResponse checkResult = CheckResponse.CHECK_FAILED;
+            CheckResponse checkResult = CheckResponse.CommunicationError;
             newVersionUrl = string.Empty;
             newVersionHash = string.Empty;
             try
@@ -946,11 +946,11 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
                 {
                     if (input.StartsWith("OK"))
                     {
-                        checkResult = CheckResponse.EXIST_NO_UPDATE;
+                        checkResult = CheckResponse.LatestVersion;
                     }
                     else if (input.StartsWith("UPD"))
                     {
-                        checkResult = CheckResponse.EXIST_NEWER_VERSION;
+                        checkResult = CheckResponse.NewerVersionAvailable;
 
                         string[] data = input.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
                         newVersionUrl = data[1].Trim();
@@ -963,7 +963,7 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
             }
             catch (Exception ex)
             {
-                checkResult = CheckResponse.CHECK_FAILED;
+                checkResult = CheckResponse.CommunicationError;
                 newVersionHash = string.Empty;
                 newVersionUrl = string.Empty;
                 logger.Error(ex);
@@ -973,7 +973,7 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
 
         private CheckResponse CheckLatestNews(out NewsCollection news)
         {
-            CheckResponse checkResult = CheckResponse.CHECK_FAILED;
+            CheckResponse checkResult = CheckResponse.CommunicationError;
             news = new NewsCollection();
             try
             {
@@ -991,11 +991,11 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
                 {
                     if (input.StartsWith("ERROR"))
                     {
-                        checkResult = CheckResponse.FAIL_GET_UPDATES;
+                        checkResult = CheckResponse.InvalidData;
                     }
                     else
                     {
-                        checkResult = CheckResponse.SUCCESS_GET_UPDATES;
+                        checkResult = CheckResponse.ValidData;
                         news.FromXml(input);
                     }
                 }
@@ -1003,7 +1003,7 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
             }
             catch (Exception ex)
             {
-                checkResult = CheckResponse.CHECK_FAILED;
+                checkResult = CheckResponse.CommunicationError;
                 news = null;
                 logger.Error(ex);
             }

@@ -34,7 +34,7 @@ namespace PelteMex.Tests
                 dm.DownloadFileCompleted += (s, e) => Add(events, "end " + ((FileToDownload)e.UserState).Description);
                 dm.AllDownloadsCompleted += (s, e) => done.Set();
 
-                dm.EnqueueForDownload(server.BaseUrl + "files/note-sysintw-2023.6.pdf", pdfHash, "Note", PostDownloadAction.SHOW_AFTER_DOWNLOAD, null, dir);
+                dm.EnqueueForDownload(server.BaseUrl + "files/note-sysintw-2023.6.pdf", pdfHash, "Note", PostDownloadAction.Show, null, dir);
                 dm.EnqueueForDownload(server.BaseUrl + "files/logo.png", "0000", "Logo", PostDownloadAction.None, null, dir);
                 // cartella che non si puo' creare (sotto un file) e cartella in cui non si scrive, nemmeno da root: download falliti
                 Directory.CreateDirectory(dir);
