@@ -276,8 +276,8 @@ namespace PelteMex.LiveUpdate.DataAccess
 			// Convert.ToInt32 throws on non-numeric text. A null string gives 0.
 			this.updateOrder = Convert.ToInt32 (XmlUtility.GetInnerText (root, "@updateOrder"));
 
-			XmlNodeList nlYears = root.SelectNodes ("module");
-			foreach (XmlNode n in nlYears) {
+			XmlNodeList nlModules = root.SelectNodes ("module");
+			foreach (XmlNode n in nlModules) {
 				Module m = new Module ();
 				m.FromXml (n);
 				// Parent is set so Module.ToString can reach the application name.

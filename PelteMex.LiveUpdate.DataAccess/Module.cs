@@ -482,8 +482,8 @@ namespace PelteMex.LiveUpdate.DataAccess
 			// Convert.ToInt32 throws on non-numeric text. A null string gives 0.
 			this.updateOrder = Convert.ToInt32 (XmlUtility.GetInnerText (root, "@updateOrder"));
 
-			XmlNodeList nlYears = root.SelectNodes ("versions/version");
-			foreach (XmlNode n in nlYears) {
+			XmlNodeList nlVersions = root.SelectNodes ("versions/version");
+			foreach (XmlNode n in nlVersions) {
 				VersionData v = new VersionData ();
 				v.FromXml (n);
 				// Parent is set before AddVersion so the version is linked to this module.

@@ -324,22 +324,22 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
                 }
                 else
                 {
-                    ICollection<FileToDownload> installedFiles = dm.FilesDownloaded;
-                    Dictionary<string, string> installedModules = new Dictionary<string, string>();
+                    ICollection<FileToDownload> downloadedFiles = dm.FilesDownloaded;
+                    Dictionary<string, string> skippedModules = new Dictionary<string, string>();
 
                     bool exists = false;
                     string releaseKey = String.Empty;
-                    foreach (FileToDownload fd in installedFiles)
+                    foreach (FileToDownload fd in downloadedFiles)
                     {
-                        string fileNormalized = fd.FilePath;
-                        if (fileNormalized.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+                        string filePath = fd.FilePath;
+                        if (filePath.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
                         {
                             if (fd.Description == Application.ProductName)
                             {
                                 releaseKey = Application.ProductName;
                                 exists = true;
                                 isUpdatingClient = true;
-                                Process.Start(fileNormalized);
+                                Process.Start(filePath);
                                 Application.Exit();
                             }
                             else
@@ -350,7 +350,7 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
                                 if (releaseInfo != null)
                                 {
                                     releaseKey = String.Format("{0}{1}", releaseInfo.Parent.Parent.KeyName, releaseInfo.Parent.KeyName);
-                                    if (installedModules.ContainsKey(releaseKey))
+                                    if (skippedModules.ContainsKey(releaseKey))
                                     {
                                         exists = false;
                                     }
@@ -397,7 +397,7 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
 
                                         if (!HasInstalledVersion(releaseInfo))
                                         {
-                                            installedModules.Add(releaseKey, releaseKey);
+                                            skippedModules.Add(releaseKey, releaseKey);
                                         }
                                         else
                                         {
@@ -406,7 +406,7 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
                                     }
                                     else
                                     {
-                                        installedModules.Add(releaseKey, releaseKey);
+                                        skippedModules.Add(releaseKey, releaseKey);
                                     }
                                 }
                             }
@@ -414,8 +414,8 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
 
                             if (isHostingMode && !isUpdatingClient)
                             {
-                                logger.DebugFormat("Eliminazione file {0}", fileNormalized);
-                                File.Delete(fileNormalized);
+                                logger.DebugFormat("Eliminazione file {0}", filePath);
+                                File.Delete(filePath);
                             }
                         }
                     }
@@ -457,10 +457,10 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
                 FileToDownload input = (FileToDownload)e.UserState;
                 lblStatus.Text = String.Format("Download in corso di {0}...", input.Description);
 
-                float b1 = e.BytesReceived / 1024f;
-                float b2 = e.TotalBytesToReceive / 1024f;
+                float kbReceived = e.BytesReceived / 1024f;
+                float kbTotal = e.TotalBytesToReceive / 1024f;
 
-                lblDownloadSize.Text = String.Format("{0:F2} KB di {1:F2} KB", b1, b2);
+                lblDownloadSize.Text = String.Format("{0:F2} KB di {1:F2} KB", kbReceived, kbTotal);
 
                 progressBar.Minimum = (int)0;
                 progressBar.Maximum = (int)e.TotalBytesToReceive;

@@ -32,7 +32,7 @@ namespace PelteMex.SettingsManager
             this.key = new byte[16];
             this.valid = false;
 
-            this.LoadDossierFile(settingsPath);
+            this.LoadSettingsFile(settingsPath);
         }
         #endregion
 
@@ -88,7 +88,7 @@ namespace PelteMex.SettingsManager
         #endregion
 
         #region Private Methods
-        private void LoadDossierFile(String path)
+        private void LoadSettingsFile(String path)
         {
             try
             {
@@ -105,10 +105,10 @@ namespace PelteMex.SettingsManager
                         if (this.key.Length == 16)
                         {
                             // Lettura checksum
-                            byte[] enc = br.ReadBytes(20);
-                            if (enc.Length == 20)
+                            byte[] checksumBytes = br.ReadBytes(20);
+                            if (checksumBytes.Length == 20)
                             {
-                                String expectedChecksum = BitConverter.ToString(enc).Replace("-", String.Empty).ToLower();
+                                String expectedChecksum = BitConverter.ToString(checksumBytes).Replace("-", String.Empty).ToLower();
 
                                 // Lettura dati cifrati
                                 byte[] encData = br.ReadBytes(Int32.MaxValue >> 16);
