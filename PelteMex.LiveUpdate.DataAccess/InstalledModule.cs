@@ -94,9 +94,7 @@ namespace PelteMex.LiveUpdate.DataAccess
         {
             get
             {
-                bool hasProgressiveNumber = false;
-                hasProgressiveNumber = !String.IsNullOrEmpty(progressiveNumber);
-                return hasProgressiveNumber;
+                return !String.IsNullOrEmpty(progressiveNumber);
             }
         }
         public bool HasReleaseDate
@@ -198,8 +196,7 @@ namespace PelteMex.LiveUpdate.DataAccess
         }
         public bool HasKey()
         {
-            bool hasKey = !String.IsNullOrEmpty(KeyName);
-            return hasKey;
+            return !String.IsNullOrEmpty(KeyName);
         }
         public string GetKey()
         {

@@ -213,8 +213,7 @@ namespace PelteMex.LiveUpdate.DataAccess
 
             // Only the last renaming reached is returned, so the caller sees the final target and
             // not the intermediate steps.
-            vaRes = ret;
-            return vaRes;
+            return ret;
         }
 
         /// <summary>

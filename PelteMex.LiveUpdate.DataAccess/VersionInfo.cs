@@ -51,13 +51,10 @@ namespace PelteMex.LiveUpdate.DataAccess
 		/// </summary>
 		public bool RequiresAlias ()
 		{
-			bool retVal = false;
 			// An alias is needed when the code name, the description or the version differs from
 			// its alternate. The comparison is ordinal and case-sensitive, and two nulls count as
 			// equal.
-			retVal = (this.CodeName != this.AltCodeName || this.Description != this.AltDescription || this.Version != this.AltVersion);
-
-			return retVal;
+			return (this.CodeName != this.AltCodeName || this.Description != this.AltDescription || this.Version != this.AltVersion);
 		}
 	}
 }

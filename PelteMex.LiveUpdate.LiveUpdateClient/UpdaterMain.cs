@@ -99,14 +99,12 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
             InitializeComponent();
 
             string userSettingsFile = Path.Combine(Application.UserAppDataPath, @"settings.dat");
-            string commonSettingsFile;
             if (!File.Exists(userSettingsFile))
             {
                 userSettingsFile = Path.Combine(Application.CommonAppDataPath, @"settings.dat");
                 if (!File.Exists(userSettingsFile))
                 {
-                    commonSettingsFile = Path.GetDirectoryName(Application.ExecutablePath);
-                    userSettingsFile = Path.Combine(commonSettingsFile, @"settings.dat");
+                    userSettingsFile = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), @"settings.dat");
                 }
             }
             settings = new PelteMexSettings(userSettingsFile);
@@ -462,7 +460,7 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
 
                 lblDownloadSize.Text = String.Format("{0:F2} KB di {1:F2} KB", kbReceived, kbTotal);
 
-                progressBar.Minimum = (int)0;
+                progressBar.Minimum = 0;
                 progressBar.Maximum = (int)e.TotalBytesToReceive;
                 progressBar.Value = (int)e.BytesReceived;
             }
@@ -512,8 +510,7 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
             rtxtLog.Text += "\r\nInizializzazione in corso...\r\n";
             rtxtLog.Refresh();
 
-            CheckResponse chkResult = CheckResponse.CommunicationError;
-            chkResult = CheckForUpdates();
+            CheckResponse chkResult = CheckForUpdates();
             if (chkResult == CheckResponse.LatestVersion)
             {
                 chkResult = CheckCredentials();
@@ -805,8 +802,7 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
 
         private string GeneratePath(string basePath, VersionData data)
         {
-            string retVal = String.Format(@"{0}{1:D4}/{2}/", basePath, data.Date.Year, data.Parent.Parent.Name);
-            return retVal;
+            return String.Format(@"{0}{1:D4}/{2}/", basePath, data.Date.Year, data.Parent.Parent.Name);
         }
 
         private CheckResponse CheckForUpdates()
@@ -1012,8 +1008,6 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
 
         private string UploadFile(string fileName, string uploadUrl)
         {
-            string response = string.Empty;
-
             wc.QueryString.Clear();
 
             NameValueCollection parameters = new NameValueCollection();
@@ -1024,9 +1018,7 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
 
             byte[] responseBytes = wc.UploadFile(uploadUrl, fileName);
 
-            response = Encoding.UTF8.GetString(responseBytes);
-
-            return response;
+            return Encoding.UTF8.GetString(responseBytes);
         }
 
         private void NotifyUpdate(VersionData version)
@@ -1323,17 +1315,13 @@ namespace PelteMex.LiveUpdate.LiveUpdateClient
 
         private bool HasInstalledVersion(VersionData version)
         {
-            bool exists = true;
-
             imgw.ClearInstalledModules();
             imgw.ParseBaseModules(baseModulesIniPath);
             imgw.ParseBaseModules(gatewayIniPath);
             imgw.ParseInstalledModules(installLogPath);
             imgw.DetectTeamPortalVersion();
 
-            exists = imgw.HasInstalledModule(version);
-
-            return exists;
+            return imgw.HasInstalledModule(version);
         }
 
         #endregion
