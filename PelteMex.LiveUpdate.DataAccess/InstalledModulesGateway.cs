@@ -553,8 +553,8 @@ namespace PelteMex.LiveUpdate.DataAccess
                 // Replace removes every occurrence of that token, not just the matched one.
                 if (match.Success)
                 {
-                    string mm = match.Groups[1].Value;
-                    dateValue = dateValue.Replace(mm, "");
+                    string timeZone = match.Groups[1].Value;
+                    dateValue = dateValue.Replace(timeZone, "");
                 }
 
                 dateValue = dateValue.Trim();

@@ -281,10 +281,10 @@ namespace PelteMex.LiveUpdate.DataAccess
 		public ICollection<VersionData> GetNewerVersions (InstalledModule im)
 		{
 			ICollection<VersionData> retVal = new List<VersionData> ();
-			long l = 0;
+			long numericRelease = 0;
 			// A release that is not numeric or is zero falls back to matching on KeyDescription.
-			Int64.TryParse (im.ReleaseNumber, out l);
-			if (l != 0) {
+			Int64.TryParse (im.ReleaseNumber, out numericRelease);
+			if (numericRelease != 0) {
 				retVal = GetNewerVersions (im.ReleaseNumber, im.ProgressiveNumber, im.ReleaseDate);
 			} else {
 				bool match = false;
